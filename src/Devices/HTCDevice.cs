@@ -128,7 +128,7 @@ namespace BRIVABEX.Installer.Devices
                 attempt++;
 
                 TokenUnlockResponse response =
-                    HttpClient.PostJson<TokenUnlockRequest, TokenUnlockResponse>("https://token-service.example/api/v1/htc/unlock", postData);
+                    HttpClient.PostJson<TokenUnlockRequest, TokenUnlockResponse>(BundleGlobals.HtcServiceUnlockUrl, postData);
 
                 // Any status other than "ok" counts as a failed attempt and goes to the back-off
                 // sleep.
@@ -144,7 +144,7 @@ namespace BRIVABEX.Installer.Devices
                     do
                     {
                         TokenStatusResponse statusResponse =
-                            HttpClient.PostJson<TokenStatusRequest, TokenStatusResponse>("https://token-service.example/api/v1/htc/status", statusPostData);
+                            HttpClient.PostJson<TokenStatusRequest, TokenStatusResponse>(BundleGlobals.HtcServiceStatusUrl, statusPostData);
 
                         if (statusResponse.status == "ready")
                         {

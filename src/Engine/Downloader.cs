@@ -73,7 +73,7 @@ namespace BRIVABEX.Installer.Engine {
         
         public void UpdateManifest() {
             this.recoveryUrls.Clear();
-            ClockworkResponse response = HttpClient.GetJson<ClockworkResponse>("http://gh-pages.clockworkmod.com/ROMManagerManifest/devices.js");
+            ClockworkResponse response = HttpClient.GetJson<ClockworkResponse>(BundleGlobals.RecoveryManifestUrl);
             this.recoveryUrlFormat = response.recovery_url;
             ClockworkDevice[] devices = response.devices;
             for (int iterator = 0; (iterator < devices.Length); iterator = (iterator + 1)) {
@@ -98,7 +98,7 @@ namespace BRIVABEX.Installer.Engine {
                     break;
             }
             bool requireSigned = ((product.BuildType == BuildType.SignedStable) || (product.BuildType == BuildType.SignedSnapshot));
-            string url = string.Format("http://download.example/api/v1/build/list?model={0}&type={1}", product.Name, type);
+            string url = string.Format(BundleGlobals.BuildManifestUrl, product.Name, type);
             AlvivoBuild[] nightlies = HttpClient.GetJson<AlvivoBuild[]>(url);
             IOrderedEnumerable<AlvivoBuild> orderedNightlies = nightlies.Where(
                         build => (((build.model == product.Name) 

@@ -16,7 +16,7 @@ namespace BRIVABEX.Installer.Tools
         // take care with special characters in these scripts.
         private const string SIDELOAD_SCRIPT = "mkdir -p /cache/recovery; echo --headless > /cache/recovery/command; echo --sideload >> /cache/recovery/command; killall recovery";
         private const string SIDELOAD_WIPE_CACHE_SCRIPT =
-            "mkdir -p /cache/recovery; echo --headless > /cache/recovery/command; echo --wipe_cache > /cache/recovery/command; echo --sideload >> /cache/recovery/command; killall recovery";
+            "mkdir -p /cache/recovery; echo --headless > /cache/recovery/command; echo --wipe_cache >> /cache/recovery/command; echo --sideload >> /cache/recovery/command; killall recovery";
         /// <summary>
         /// Each script is passed as one shell argument, so the ";" separators run on the device.
         /// This one has no --headless line, and the single "&gt;" replaces any earlier command
@@ -27,7 +27,7 @@ namespace BRIVABEX.Installer.Tools
         public void RestartServer()
         {
             // kill-server is skipped on Mac; start-server runs on every platform.
-            if (Config.PlatformType != PlatformType.Mac)
+            if (Config.PlatformType != PlatformType.Osx)
             {
                 Execute(Tool.Adb, "kill-server");
             }

@@ -1,4 +1,3 @@
-using BRIVABEX.Installer.Drivers;
 using BRIVABEX.Installer.Engine;
 using BRIVABEX.Installer.Parsers;
 using System;

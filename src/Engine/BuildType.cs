@@ -1,0 +1,11 @@
+namespace BRIVABEX.Installer.Engine
+{
+    public enum BuildType
+    {
+        Latest,
+        Snapshot,
+        SignedSnapshot,
+        Stable,
+        SignedStable
+    }
+}

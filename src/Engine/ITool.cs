@@ -1,0 +1,7 @@
+namespace BRIVABEX.Installer.Engine
+{
+    public interface ITool
+    {
+        DefaultInstaller Installer { get; set; }
+    }
+}

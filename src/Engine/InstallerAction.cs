@@ -1,0 +1,34 @@
+namespace BRIVABEX.Installer.Engine
+{
+    public enum InstallerAction
+    {
+        BeginInstall,
+        DetectDevice,
+        DetectDeviceMultiple,
+        DetectDeviceOffline,
+        DetectDeviceSideload,
+        DetectDeviceTakingTooLong,
+        DeviceUnsupported,
+        DownloadFailed,
+        DownloadingRecovery,
+        DownloadingSystem,
+        DownloadingSystemApplications,
+        Failed,
+        FinishInstall,
+        FirmwareUnsupported,
+        HTCUnlock,
+        HTCUnlockConfirm,
+        HTCUnlockTryAgainLater,
+        HeimdallFlashFailed,
+        HeimdallRebootFailed,
+        InspectingDevice,
+        InstallComplete,
+        InstallingRecovery,
+        InstallingSystem,
+        InstallingSystemApplications,
+        InstallingSystemApplicationsOnDevice,
+        InstallingSystemOnDevice,
+        OemUnlock,
+        UpdateInstaller
+    }
+}

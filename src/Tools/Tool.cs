@@ -1,0 +1,11 @@
+namespace BRIVABEX.Installer.Tools
+{
+    public enum Tool
+    {
+        Adb,
+        Fastboot,
+        Heimdall,
+        WdiSimple,
+        Zadic
+    }
+}
