@@ -1,0 +1,72 @@
+using BRIVABEX.Installer.Properties;
+using Newtonsoft.Json.Linq;
+using System.IO;
+using System.Text;
+using Xunit;
+using static BRIVABEX.Installer.Tests.StandIns;
+
+namespace BRIVABEX.Installer.Tests
+{
+    /// <summary>
+    /// The installer stops before touching the phone where it must.
+    /// </summary>
+    public class CheckedMistakeTests
+    {
+        [Fact]
+        public void UnknownPhoneIsUnsupported()
+        {
+            var run = Install("unknown", "\n");
+
+            Assert.Contains("DeviceUnsupported", run.Output);
+            Assert.True(JToken.DeepEquals(run.PhoneBefore, run.Phone));
+        }
+
+        [Fact]
+        public void IceCreamSandwichOnD2attIsUnsupportedFirmware()
+        {
+            var run = Install("d2att", "\n");
+
+            Assert.Contains("FirmwareUnsupported", run.Output);
+            Assert.DoesNotContain(Resources.StatusDownloading, run.Output);
+            Assert.True(JToken.DeepEquals(run.PhoneBefore, run.Phone));
+        }
+
+        [Fact]
+        public void NewerVersionFromUpdateServiceStopsTheInstaller()
+        {
+            var data = Directory.CreateTempSubdirectory().FullName;
+            File.WriteAllText(Path.Combine(data, "latest.json"), "{\"latest_version\": \"9.9.9.9\"}");
+
+            var run = Install("mako", "\n", proxy: StartServer(data));
+
+            Assert.Contains("UpdateInstaller", run.Output);
+            Assert.DoesNotContain(Resources.DetectDevice, run.Output);
+        }
+
+        [Fact]
+        public void AnswerOtherThanInstallLeavesPhoneUntouched()
+        {
+            var run = Install("mako", "not now\n");
+
+            Assert.Contains(Resources.BeginInstall, run.Output);
+            Assert.DoesNotContain(Resources.StatusInstallingDescriptionRecovery, run.Output);
+            Assert.True(JToken.DeepEquals(run.PhoneBefore, run.Phone));
+        }
+
+        [Fact]
+        public void StaleDownloadIsReplacedAndGoodOneKept()
+        {
+            var downloads = "";
+            var run = Install("mako", "\n", prepare: folder =>
+            {
+                downloads = Directory.CreateDirectory(Path.Combine(folder, "downloads", "mako")).FullName;
+                File.WriteAllText(Path.Combine(downloads, "recovery.img"), "stale");
+                File.WriteAllText(Path.Combine(downloads, "system.zip"), Package("20131210-SNAPSHOT-mako.zip"));
+            });
+
+            Assert.Equal(Served("-mako.img"), Md5(File.ReadAllBytes(Path.Combine(downloads, "recovery.img"))));
+            Assert.DoesNotContain(Resources.StatusDownloadingDescriptionOS, run.Output);
+            Assert.Contains(Resources.StatusDownloadingDescriptionSystemApps, run.Output);
+        }
+    }
+}
