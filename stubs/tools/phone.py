@@ -54,7 +54,6 @@ def shell(phone, command):
         return ["Starting: Intent { cmp=%s }" % command.split()[-1]]
     if phone["state"] != "recovery":
         raise Failure("/system/bin/sh: %s: Permission denied" % command)
-    out = []
     for statement in (s.strip() for s in command.split(";")):
         words = statement.split()
         if words[:1] == ["echo"] and ">>" in words:
@@ -66,13 +65,14 @@ def shell(phone, command):
             recovery_starts(phone, command)
         elif words[:2] != ["mkdir", "-p"]:
             raise Failure("/sbin/sh: %s: not found" % words[0])
-    return out
+    return []
 
 
 def reboot(phone, target):
     samsung = "usb" in phone
     phone["state"] = {"bootloader": "fastboot", "recovery": "recovery",
                       "download": "download" if samsung else "device"}.get(target, "device")
+    return []
 
 
 def target(phone, args):
@@ -110,9 +110,9 @@ def adb(phone, args):
     if command == "shell":
         return shell(phone, " ".join(args[1:]))
     if command == "reboot":
-        return reboot(phone, args[1] if len(args) > 1 else None) or []
+        return reboot(phone, args[1] if len(args) > 1 else None)
     if command == "reboot-bootloader":
-        return reboot(phone, "bootloader") or []
+        return reboot(phone, "bootloader")
     raise Failure("adb: unknown command %s" % command)
 
 
@@ -170,8 +170,7 @@ def fastboot(phone, args):
         phone["state"] = "recovery"
         return ["downloading 'boot.img'...", "OKAY", "booting...", "OKAY"]
     if command == "reboot":
-        reboot(phone, None)
-        return ["rebooting..."]
+        return reboot(phone, None) + ["rebooting..."]
     raise Failure("fastboot: unknown command %s" % command)
 
 
