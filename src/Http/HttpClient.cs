@@ -96,10 +96,13 @@ namespace BRIVABEX.Installer.Http
         /// </summary>
         public static string DownloadDigestHeader(Uri uri)
         {
-            using (var response = Send(new HttpRequestMessage(HttpMethod.Head, uri)))
+            return Call(uri, () =>
             {
-                return response.Headers.ETag?.Tag.Trim('"');
-            }
+                using (var response = Send(new HttpRequestMessage(HttpMethod.Head, uri)))
+                {
+                    return response.Headers.ETag?.Tag.Trim('"');
+                }
+            });
         }
 
         private static string ReadString(HttpRequestMessage request)
@@ -114,9 +117,12 @@ namespace BRIVABEX.Installer.Http
             });
         }
 
+        /// <summary>
+        /// Callers run this inside Call, which turns transport failures into HttpClientException.
+        /// </summary>
         private static HttpResponseMessage Send(HttpRequestMessage request)
         {
-            var response = Call(request.RequestUri, () => client.Send(request, HttpCompletionOption.ResponseHeadersRead));
+            var response = client.Send(request, HttpCompletionOption.ResponseHeadersRead);
             if (!response.IsSuccessStatusCode)
             {
                 response.Dispose();
