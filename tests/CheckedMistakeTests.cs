@@ -44,6 +44,20 @@ namespace BRIVABEX.Installer.Tests
         }
 
         [Fact]
+        public void BuildWithoutSystemAppsFailsInsteadOfRetrying()
+        {
+            var data = Directory.CreateTempSubdirectory().FullName;
+            foreach (var file in Directory.GetFiles(Path.Combine(Stubs, "data")))
+                File.WriteAllText(Path.Combine(data, Path.GetFileName(file)), File.ReadAllText(file).Replace("build-11-", "build-8-"));
+
+            var run = Install("mako", "\n", proxy: StartServer(data));
+
+            Assert.Contains(Resources.FlashFailed, run.Output);
+            Assert.DoesNotContain(Resources.DownloadFailed, run.Output);
+            Assert.True(JToken.DeepEquals(run.PhoneBefore, run.Phone));
+        }
+
+        [Fact]
         public void AnswerOtherThanInstallLeavesPhoneUntouched()
         {
             var run = Install("mako", "not now\n");

@@ -208,7 +208,7 @@ namespace BRIVABEX.Installer.Devices
                 Sleep(5000);
 
             // Fill progress bar.
-            timer.Stop();
+            lock (timer) timer.Stop();
             // Fills the bar whatever count the timer reached.
             UpdateProgress(100, false);
         }
@@ -223,12 +223,18 @@ namespace BRIVABEX.Installer.Devices
             var timer = new Timer(interval);
             timer.Elapsed += (s, e) =>
                 {
-                    count++;
-                    UpdateProgress(count);
-                    // Stops itself at 100, so the bar never passes 100 when flashing runs longer
-                    // than expected.
-                    if (count == 100)
-                        timer.Stop();
+                    // Ticks run one at a time, and one raised after Stop leaves the bar as it is.
+                    lock (timer)
+                    {
+                        if (!timer.Enabled)
+                            return;
+                        count++;
+                        UpdateProgress(count);
+                        // Stops itself at 100, so the bar never passes 100 when flashing runs longer
+                        // than expected.
+                        if (count == 100)
+                            timer.Stop();
+                    }
                 };
             timer.Start();
             return timer;

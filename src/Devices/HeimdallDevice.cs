@@ -77,9 +77,9 @@ namespace BRIVABEX.Installer.Devices
             {
                 this.Emit(InstallerAction.InstallingRecovery);
 
-                // The current state comes from adb and fastboot only; Heimdall detection is turned
-                // on just for the wait, where it alone reports Download.
-                this.Monitor.UseHeimdall = false;
+                // The current state comes from adb, fastboot and Heimdall, so a device already in
+                // download mode, as on a retry, is not sent an adb reboot.
+                this.Monitor.UseHeimdall = true;
                 DeviceState state = this.Monitor.GetDeviceState();
 
                 if (state != DeviceState.Download)

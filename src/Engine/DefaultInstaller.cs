@@ -384,7 +384,8 @@ namespace BRIVABEX.Installer.Engine
                     if (systemAppsVersion == null)
                     {
                         logger.Fatal("No supported system apps for build", new { build.filename });
-                        throw new HttpClientException();
+                        Prompt(InstallerAction.Failed);
+                        Exit();
                     }
 
                     SetProgressStep(ProgressBarSteps.DownloadApps);

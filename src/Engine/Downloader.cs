@@ -47,9 +47,12 @@ namespace BRIVABEX.Installer.Engine {
         
         public void DownloadRecovery(ProductDefinition product) {
             string str = installer.RecoveryImagePath;
-            Uri u = recoveryUrls[product.Name];
+            Uri u;
             if (!string.IsNullOrEmpty(product.RecoveryVersion)) {
                 u = this.GetRecoveryUrl(product.Name, product.RecoveryVersion);
+            }
+            else {
+                u = recoveryUrls[product.Name];
             }
             this.logger.Info(("Preparing to download recovery from URL: " + u), null);
             string str2 = HttpClient.DownloadDigestHeader(u);

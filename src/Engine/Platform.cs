@@ -51,7 +51,7 @@ namespace BRIVABEX.Installer.Engine
 			if (parser == null)
 				throw new ArgumentNullException("parser");
 
-			Process process = new Process();
+			using Process process = new Process();
 			string path = GetTool(tool);
 			string arguments = GetArguments(args);
 			process.StartInfo = new ProcessStartInfo(path, arguments)
@@ -69,14 +69,14 @@ namespace BRIVABEX.Installer.Engine
 			process.OutputDataReceived += (s, e) =>
 			{
 				if (!string.IsNullOrEmpty(e.Data)) {
-					output.Add("stdout: " + e.Data);
+					lock (output) output.Add("stdout: " + e.Data);
 					parser.OutputDataReceived(e.Data);
 				}
 			};
 			process.ErrorDataReceived += (s, e) =>
 			{
 				if (!string.IsNullOrEmpty(e.Data)) {
-					output.Add("stderr: " + e.Data);
+					lock (output) output.Add("stderr: " + e.Data);
 					parser.ErrorDataReceived(e.Data);
 				}
 			};

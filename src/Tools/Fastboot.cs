@@ -47,7 +47,8 @@ namespace BRIVABEX.Installer.Tools
         {
             IDictionary<string, string> properties = this.GetProperties();
             String value = defaultValue;
-            properties.TryGetValue(property, out value);
+            if (!properties.TryGetValue(property, out value))
+                value = defaultValue;
             return value;
         }
 
