@@ -87,7 +87,6 @@ namespace BRIVABEX.Installer.Devices
                     this.Adb.RebootDownload();
                 }
 
-                this.Monitor.UseHeimdall = true;
                 if (!this.Monitor.WaitForState(DeviceState.Download))
                 {
                     this.HeimdallFailed();

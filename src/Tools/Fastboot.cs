@@ -46,7 +46,7 @@ namespace BRIVABEX.Installer.Tools
         public string GetProperty(string property, string defaultValue = null)
         {
             IDictionary<string, string> properties = this.GetProperties();
-            String value = defaultValue;
+            String value;
             if (!properties.TryGetValue(property, out value))
                 value = defaultValue;
             return value;
