@@ -23,42 +23,41 @@ namespace BRIVABEX.Installer.Engine {
         }
         
         public void DownloadGapps(string version) {
-            string str = installer.SystemAppsPath;
-            Uri u = new Uri(BundleGlobals.SystemApps[version]);
-            Uri digestUri = new Uri((BundleGlobals.SystemApps[version] + ".md5"));
+            string path = installer.SystemAppsPath;
+            Uri uri = new Uri(BundleGlobals.SystemApps[version]);
+            Uri digestUri = new Uri(BundleGlobals.SystemApps[version] + ".md5");
             string digest;
             string location;
             HttpClient.DownloadDigestFile(digestUri, out location, out digest);
-            if (!HttpClient.DigestFile(str, digest)) {
+            if (!HttpClient.DigestFile(path, digest)) {
                 installer.Emit(InstallerAction.DownloadingSystemApplications);
-                HttpClient.DownloadFile(installer.EventBus, u, str, digest);
+                HttpClient.DownloadFile(installer.EventBus, uri, path, digest);
             }
         }
         
         public void DownloadSystem(AlvivoBuild build) {
-            string str = installer.SystemImagePath;
-            Uri u = new Uri((build.download_url + "?installer=1"));
-            string str2 = build.md5sum;
-            if (!HttpClient.DigestFile(str, str2)) {
+            string path = installer.SystemImagePath;
+            Uri uri = new Uri(build.download_url + "?installer=1");
+            if (!HttpClient.DigestFile(path, build.md5sum)) {
                 installer.Emit(InstallerAction.DownloadingSystem);
-                HttpClient.DownloadFile(installer.EventBus, u, str, str2);
+                HttpClient.DownloadFile(installer.EventBus, uri, path, build.md5sum);
             }
         }
         
         public void DownloadRecovery(ProductDefinition product) {
-            string str = installer.RecoveryImagePath;
-            Uri u;
+            string path = installer.RecoveryImagePath;
+            Uri uri;
             if (!string.IsNullOrEmpty(product.RecoveryVersion)) {
-                u = this.GetRecoveryUrl(product.Name, product.RecoveryVersion);
+                uri = this.GetRecoveryUrl(product.Name, product.RecoveryVersion);
             }
             else {
-                u = recoveryUrls[product.Name];
+                uri = recoveryUrls[product.Name];
             }
-            this.logger.Info(("Preparing to download recovery from URL: " + u), null);
-            string str2 = HttpClient.DownloadDigestHeader(u);
-            if (!HttpClient.DigestFile(str, str2)) {
+            this.logger.Info("Preparing to download recovery from URL: " + uri);
+            string digest = HttpClient.DownloadDigestHeader(uri);
+            if (!HttpClient.DigestFile(path, digest)) {
                 installer.Emit(InstallerAction.DownloadingRecovery);
-                HttpClient.DownloadFile(installer.EventBus, u, str, str2);
+                HttpClient.DownloadFile(installer.EventBus, uri, path, digest);
             }
         }
         
@@ -78,9 +77,7 @@ namespace BRIVABEX.Installer.Engine {
             this.recoveryUrls.Clear();
             ClockworkResponse response = HttpClient.GetJson<ClockworkResponse>(BundleGlobals.RecoveryManifestUrl);
             this.recoveryUrlFormat = response.recovery_url;
-            ClockworkDevice[] devices = response.devices;
-            for (int iterator = 0; (iterator < devices.Length); iterator = (iterator + 1)) {
-                ClockworkDevice device = devices[iterator];
+            foreach (ClockworkDevice device in response.devices) {
                 this.recoveryUrls[device.key] = this.GetRecoveryUrl(device.key, device.version);
             }
         }
@@ -100,21 +97,19 @@ namespace BRIVABEX.Installer.Engine {
                     type = "STABLE";
                     break;
             }
-            bool requireSigned = ((product.BuildType == BuildType.SignedStable) || (product.BuildType == BuildType.SignedSnapshot));
             string url = string.Format(BundleGlobals.BuildManifestUrl, product.Name, type);
-            AlvivoBuild[] nightlies = HttpClient.GetJson<AlvivoBuild[]>(url);
-            IOrderedEnumerable<AlvivoBuild> orderedNightlies = nightlies.Where(
-                        build => (((build.model == product.Name) 
-                                    && ((build.type == type) && (build.signed == requireSigned))))).OrderByDescending<AlvivoBuild, long>((AlvivoBuild build) => build.date_created_unix);
-            AlvivoBuild nightly = orderedNightlies.FirstOrDefault<AlvivoBuild>();
-            if ((nightly == null)) {
+            AlvivoBuild[] builds = HttpClient.GetJson<AlvivoBuild[]>(url);
+            AlvivoBuild latest = builds.Where(
+                        build => build.model == product.Name
+                                    && build.type == type && build.signed == product.SignedBuilds).OrderByDescending(build => build.date_created_unix).FirstOrDefault();
+            if (latest == null) {
                 logger.Error("Unable to locate build for device", new {
                             Product = product.Name,
                             Type = product.BuildType,
                             Url = url,
-                            Nightlies = nightlies});
+                            Builds = builds});
             }
-            return nightly;
+            return latest;
         }
     }
     
