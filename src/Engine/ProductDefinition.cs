@@ -150,27 +150,27 @@ namespace BRIVABEX.Installer.Engine {
         
         public bool SignedBuilds {
             get {
-                return ((this.BuildType == BuildType.SignedStable) || (this.BuildType == BuildType.SignedSnapshot));
+                return this.BuildType == BuildType.SignedStable || this.BuildType == BuildType.SignedSnapshot;
             }
         }
         
         private static bool MatchesProduct(IDictionary<string, string> properties, params string[] products) {
-            return (properties.MatchesKeyValues("ro.product.device", products) || properties.MatchesKeyValues("fastboot.product", products));
+            return properties.MatchesKeyValues("ro.product.device", products) || properties.MatchesKeyValues("fastboot.product", products);
         }
         
         public bool Matches(IDictionary<string, string> properties) {
             if (!MatchesProduct(properties, this.Properties.Where(
-                                property => ((property.Key == "ro.product.device") || (property.Key == "fastboot.product"))).Select<KeyValuePair<string, string>, string>((KeyValuePair<string, string> property) => property.Value).ToArray<string>())) {
+                                property => property.Key == "ro.product.device" || property.Key == "fastboot.product").Select(property => property.Value).ToArray())) {
                 return false;
             }
-            IEnumerable<string> unique = this.Properties.Where(property => ((property.Key != "ro.product.device") && (property.Key != "fastboot.product"))).Select<KeyValuePair<string, string>, string>(property => property.Key).Distinct();
-            foreach (string unique1 in unique) {
-                if (!properties.MatchesKeyValues(unique1, this.Properties.Where<KeyValuePair<string, string>>(
-                                    property => (property.Key == unique1)).Select<KeyValuePair<string, string>, string>(property => property.Value).ToArray<string>())) {
+            IEnumerable<string> otherKeys = this.Properties.Where(property => property.Key != "ro.product.device" && property.Key != "fastboot.product").Select(property => property.Key).Distinct();
+            foreach (string key in otherKeys) {
+                if (!properties.MatchesKeyValues(key, this.Properties.Where(
+                                    property => property.Key == key).Select(property => property.Value).ToArray())) {
                     return false;
                 }
             }
-            if (((this.Matcher != null) && !this.Matcher(properties))) {
+            if (this.Matcher != null && !this.Matcher(properties)) {
                 return false;
             }
             return true;
