@@ -75,7 +75,7 @@ namespace BRIVABEX.Installer.Engine
         private void AddTool(ToolBase tool)
         {
             tool.Installer = this;
-            toolCache.Add(tool.GetType(), (ITool)tool);
+            toolCache.Add(tool.GetType(), tool);
         }
 
         public void Start()
@@ -274,7 +274,6 @@ namespace BRIVABEX.Installer.Engine
             properties = null;
             productDevice = null;
             DeviceState state;
-            properties = null;
 
             var adb = GetTool<Adb>();
             var fastboot = GetTool<Fastboot>();
@@ -412,10 +411,10 @@ namespace BRIVABEX.Installer.Engine
         public T GetTool<T>() where T : ToolBase, new()
         {
             var type = typeof(T);
-            ITool cachedTool = null;
+            ITool cachedTool;
             if (!toolCache.TryGetValue(type, out cachedTool))
             {
-                cachedTool = (ITool)new T();
+                cachedTool = new T();
                 cachedTool.Installer = this;
                 toolCache[type] = cachedTool;
             }

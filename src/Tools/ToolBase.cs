@@ -6,7 +6,7 @@ namespace BRIVABEX.Installer.Tools
     /// <summary>
     /// Installer must be set before any Execute call, since every run and Config go through it.
     /// </summary>
-    public abstract class ToolBase : BRIVABEX.Installer.Engine.ITool
+    public abstract class ToolBase : ITool
     {
         private DefaultInstaller _installer;
 
