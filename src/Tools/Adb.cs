@@ -101,12 +101,12 @@ namespace BRIVABEX.Installer.Tools
 
         public bool Sideload(string fileName)
         {
-            int attemptsCount = Execute(
+            int exitCode = Execute(
                 Tool.Adb, new AdbSideloadResultParser(Installer),
                 new[] { "-s", Installer.Serial, "sideload", fileName });
 
             // True only when Execute returns 0.
-            return attemptsCount == 0;
+            return exitCode == 0;
         }
 
         public void WipeUserData()

@@ -36,7 +36,7 @@ namespace BRIVABEX.Installer.Tools
             this.AddDriverType(zadicArgs, driverType);
             // Running zadic on its own thread caps the wait at 30 seconds; if Join times out, the
             // thread keeps running and the install carries on.
-            System.Threading.Thread zadicThread = new System.Threading.Thread(() =>
+            Thread zadicThread = new Thread(() =>
             {
                 this.Execute(Tool.Zadic, zadicArgs.ToArray());
                 // This 8 second pause counts against the 30 second join.
@@ -63,7 +63,7 @@ namespace BRIVABEX.Installer.Tools
 
         public Dictionary<string, USBDevice> CreateUSBDeviceLibrary(IDictionary<string, string> deviceList)
         {
-            Dictionary<string, USBDevice> tempLibrary = new Dictionary<string, USBDevice>();
+            Dictionary<string, USBDevice> library = new Dictionary<string, USBDevice>();
             // deviceList keys are unique, so Add below cannot hit a duplicate.
             foreach(string deviceName in deviceList.Keys)
             {
@@ -71,15 +71,15 @@ namespace BRIVABEX.Installer.Tools
                 // Both the vendor check and the name check must pass for a device to be kept.
                 if (device.IsSamsungDevice && device.IsHeimdallDevice)
                 {
-                    tempLibrary.Add(deviceName, device);
+                    library.Add(deviceName, device);
                 }
             }
-            return tempLibrary;
+            return library;
         }
 
-        public bool LibraryContainsHeimdallDevice(Dictionary<string, USBDevice> testLibrary)
+        public bool LibraryContainsHeimdallDevice(Dictionary<string, USBDevice> library)
         {
-            foreach (USBDevice device in testLibrary.Values)
+            foreach (USBDevice device in library.Values)
             {
                 if (device.IsHeimdallDevice) 
                     return true;
@@ -99,14 +99,14 @@ namespace BRIVABEX.Installer.Tools
         {
             /// <summary>
             /// Identifier must contain a colon; "ABCD:1234" gives VendorId "ABCD" and ProductId
-            /// "1234", and with no colon temp[1] throws IndexOutOfRangeException.
+            /// "1234", and with no colon ids[1] throws IndexOutOfRangeException.
             /// </summary>
-            public USBDevice(String Name, String Identifier)
+            public USBDevice(String name, String identifier)
             {
-                DisplayName = Name;
-                string[] temp = Identifier.Split(':');
-                VendorId = temp[0];
-                ProductId = temp[1];
+                DisplayName = name;
+                string[] ids = identifier.Split(':');
+                VendorId = ids[0];
+                ProductId = ids[1];
             }
 
             private String _displayName;
