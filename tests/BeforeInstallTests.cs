@@ -8,9 +8,9 @@ using static BRIVABEX.Installer.Tests.StandIns;
 namespace BRIVABEX.Installer.Tests
 {
     /// <summary>
-    /// The installer stops before touching the phone where it must.
+    /// What the installer checks and downloads before it touches the phone, and where it stops.
     /// </summary>
-    public class CheckedMistakeTests
+    public class BeforeInstallTests
     {
         [Fact]
         public void UnknownPhoneIsUnsupported()
